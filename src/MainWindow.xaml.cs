@@ -223,21 +223,6 @@ namespace N_Remo
             // "No001". A highest number of 7 gives "No008", and 999 gives "No1000".
             return $"No{maxNumber + 1:000}";
         }
-        private static string NormalizeButtonId(string value)
-        {
-            string normalized = value.Trim();
-
-            if (normalized.StartsWith("Button", StringComparison.OrdinalIgnoreCase))
-                normalized = normalized["Button".Length..];
-            else if (normalized.StartsWith("No", StringComparison.OrdinalIgnoreCase))
-                normalized = normalized["No".Length..];
-
-            // Numeric ids are rewritten with three digits. For example, " Button7 " becomes
-            // "No007". A name with no number after the prefix comes back only trimmed.
-            return int.TryParse(normalized, out int id)
-                ? $"No{id:000}"
-                : value.Trim();
-        }
         private Button CreateButton(ButtonSetting setting)
         {
             Button button = new Button
@@ -950,14 +935,14 @@ namespace N_Remo
         }
         public Button? GetButton(string buttonId)
         {
-            string normalizedId = NormalizeButtonId(buttonId);
+            string normalizedId = ButtonDatabase.NormalizeButtonId(buttonId);
 
             // Both sides are normalized and compared ignoring case, so "Button5", "no5" and
             // "No005" all find the same button.
             return MainCanvas.Children
                 .OfType<Button>()
                 .FirstOrDefault(button => string.Equals(
-                        NormalizeButtonId(button.Name),
+                        ButtonDatabase.NormalizeButtonId(button.Name),
                         normalizedId,
                         StringComparison.OrdinalIgnoreCase));
         }
