@@ -1049,10 +1049,13 @@ namespace N_Remo
             button.Visibility = setting.IsVisible ? Visibility.Visible : Visibility.Collapsed;
 
             button.Content = setting.NameContent;
-            button.Width = setting.Width;
-            button.Height = setting.Height;
+            if (setting.Width > 0)
+                button.Width = setting.Width;
+            if (setting.Height > 0)
+                button.Height = setting.Height;
 
-            button.FontSize = setting.FontSize;
+            if (setting.FontSize > 0)
+                button.FontSize = setting.FontSize;
 
             Canvas.SetLeft(button, setting.Left);
             Canvas.SetTop(button, setting.Top);
