@@ -258,7 +258,7 @@ namespace N_Remo
             Settings.Default.Save();
         }
 
-        private void Button_Click_1(object sender, RoutedEventArgs e)
+        private async void Button_Click_1(object sender, RoutedEventArgs e)
         {
             Dispatcher.Invoke(() =>
             {
@@ -277,7 +277,8 @@ namespace N_Remo
                     File.Delete(tempFilePath);
                 }
 
-                BatCommand();
+                // Run off the UI thread, so the window stays responsive and shows "検索中...".
+                await Task.Run(BatCommand);
                 InstanceNameEdit();
 
                 // Saves whatever the box holds afterwards. If no device was found, that is the
