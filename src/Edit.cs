@@ -329,6 +329,10 @@ public partial class Edit : Window, IComponentConnector
 
     private void RefreshDataGridRow(string buttonName)
     {
+        if (mainWindow.GetButton(buttonName) == null)
+        {
+            return;
+        }
         ButtonSetting buttonSetting = buttonSettings.FirstOrDefault((ButtonSetting item) => item.Name == buttonName);
         ButtonSetting freshSetting = mainWindow.GetButtonSetting(buttonName);
         if (buttonSetting == null)
@@ -671,10 +675,11 @@ public partial class Edit : Window, IComponentConnector
     {
         try
         {
-            // SelectionChanged is suppressed for the whole reload, including the selection of the
-            // first row.
+            // SelectionChanged is suppressed while the grid is refilled. Selecting the first row
+            // afterwards fills the side fields through SelectionChanged.
             isUpdatingEditor = true;
             LoadDataGrid();
+            isUpdatingEditor = false;
 
             if (((ItemCollection)(object)DataGridButtons.Items).Count > 0)
             {
@@ -887,7 +892,7 @@ public partial class Edit : Window, IComponentConnector
 
     private void Button_Click_12(object sender, RoutedEventArgs e)
     {
-        if (mainWindow != null && !(TextBoxNo == null) && mainWindow.GetButtonSetting(TextBoxNo.Text) is ButtonSetting createdButton)
+        if (mainWindow != null && !(TextBoxNo == null) && mainWindow.GetButton(TextBoxNo.Text) != null && mainWindow.GetButtonSetting(TextBoxNo.Text) is ButtonSetting createdButton)
         {
             new ButtonDatabase().Save(createdButton);
         }
