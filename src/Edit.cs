@@ -41,8 +41,8 @@ public partial class Edit : Window, IComponentConnector
     {
         InitializeComponent();
         this.mainWindow = mainWindow;
-        base.Loaded += Edit_Loaded;
-        ((ItemsControl)(object)DataGridButtons).ItemsSource = buttonSettings;
+        Loaded += Edit_Loaded;
+        DataGridButtons.ItemsSource = buttonSettings;
         mainWindow.ButtonStateChanged += MainWindow_ButtonStateChanged;
     }
 
@@ -262,7 +262,7 @@ public partial class Edit : Window, IComponentConnector
         // Deferred at Background priority so it runs after the DataGrid has written the edited
         // cell value into the bound setting. Applying it inside CellEditEnding would still see the
         // old value.
-        base.Dispatcher.BeginInvoke(new Action(delegate
+        Dispatcher.BeginInvoke(new Action(delegate
         {
             try
             {
@@ -367,15 +367,15 @@ public partial class Edit : Window, IComponentConnector
         {
             // Any OpenType weight below Bold (700) counts as not bold. For example, SemiBold (600)
             // toggles to Bold, and ExtraBold (800) toggles to Normal.
-            if (((Control)button).FontWeight.ToOpenTypeWeight() < FontWeights.Bold.ToOpenTypeWeight())
+            if (button.FontWeight.ToOpenTypeWeight() < FontWeights.Bold.ToOpenTypeWeight())
             {
-                ((Control)button).FontWeight = FontWeights.Bold;
-                ((ContentControl)ButtonFontWeightToggle).Content = "太字 ON";
+                button.FontWeight = FontWeights.Bold;
+                ButtonFontWeightToggle.Content = "太字 ON";
             }
             else
             {
-                ((Control)button).FontWeight = FontWeights.Normal;
-                ((ContentControl)ButtonFontWeightToggle).Content = "太字 OFF";
+                button.FontWeight = FontWeights.Normal;
+                ButtonFontWeightToggle.Content = "太字 OFF";
             }
             mainWindow.SaveButtonSetting(text);
         }
@@ -389,13 +389,13 @@ public partial class Edit : Window, IComponentConnector
         Button targetButton = mainWindow.GetButton(buttonName);
         if (targetButton == null)
         {
-            ((ContentControl)ButtonFontWeightToggle).Content = "太字：OFF";
+            ButtonFontWeightToggle.Content = "太字：OFF";
             return;
         }
         // Uses the same 700 threshold as the toggle, so the label matches what a click would do
         // next.
-        bool isBold = ((Control)targetButton).FontWeight.ToOpenTypeWeight() >= FontWeights.Bold.ToOpenTypeWeight();
-        ((ContentControl)ButtonFontWeightToggle).Content = isBold ? "太字：ON" : "太字：OFF";
+        bool isBold = targetButton.FontWeight.ToOpenTypeWeight() >= FontWeights.Bold.ToOpenTypeWeight();
+        ButtonFontWeightToggle.Content = isBold ? "太字：ON" : "太字：OFF";
     }
 
     private static string MakeValidFileName(string value)
@@ -416,7 +416,7 @@ public partial class Edit : Window, IComponentConnector
         // The shortcut is built through the late-bound WScript.Shell COM object. If the ProgID is
         // missing, this throws, and the caller shows the message.
         Type typeFromProgID = Type.GetTypeFromProgID("WScript.Shell");
-        if ((object)typeFromProgID == null)
+        if (typeFromProgID == null)
         {
             throw new InvalidOperationException("Windows Script Hostを利用できません。");
         }
@@ -534,7 +534,7 @@ public partial class Edit : Window, IComponentConnector
             MessageBox.Show(text + "が見つかりません。");
             return;
         }
-        ((ContentControl)(object)MouseOverEffectButton).Content = (flag.Value ? "マウスオーバー装飾：ON" : "マウスオーバー装飾：OFF");
+        MouseOverEffectButton.Content = (flag.Value ? "マウスオーバー装飾：ON" : "マウスオーバー装飾：OFF");
     }
 
     private void ToggleStyleButton_Click(object sender, RoutedEventArgs e)
@@ -619,7 +619,7 @@ public partial class Edit : Window, IComponentConnector
     private void Edit_Loaded(object sender, RoutedEventArgs e)
     {
         LoadDataGrid();
-        if (((ItemCollection)(object)DataGridButtons.Items).Count > 0)
+        if (DataGridButtons.Items.Count > 0)
         {
             // Selecting the first row fills the side fields through SelectionChanged.
             DataGridButtons.SelectedIndex = 0;
@@ -681,7 +681,7 @@ public partial class Edit : Window, IComponentConnector
             LoadDataGrid();
             isUpdatingEditor = false;
 
-            if (((ItemCollection)(object)DataGridButtons.Items).Count > 0)
+            if (DataGridButtons.Items.Count > 0)
             {
                 DataGridButtons.SelectedIndex = 0;
                 DataGridButtons.ScrollIntoView(DataGridButtons.SelectedItem);
@@ -728,7 +728,7 @@ public partial class Edit : Window, IComponentConnector
     /// </summary>
     public void SetText(string text)
     {
-        if (!(TextBoxNo == null))
+        if (TextBoxNo != null)
         {
             TextBoxNo.Text = text;
             UpdateFontWeightToggle(text);
@@ -756,7 +756,7 @@ public partial class Edit : Window, IComponentConnector
                 return;
             }
 
-            ((ContentControl)button).Content = TextBoxButtonName.Text;
+            button.Content = TextBoxButtonName.Text;
         }
     }
 
@@ -775,7 +775,7 @@ public partial class Edit : Window, IComponentConnector
                 return;
             }
             string nameContent = TextBoxButtonName.Text;
-            ((ContentControl)button).Content = nameContent;
+            button.Content = nameContent;
             // Keeps the grid row's caption in step with the button before saving.
             ButtonSetting obj = buttonSettings.FirstOrDefault((ButtonSetting x) => string.Equals(x.Name, buttonName, StringComparison.OrdinalIgnoreCase));
             if (obj != null)
@@ -805,7 +805,7 @@ public partial class Edit : Window, IComponentConnector
             return;
         }
 
-        ((Control)targetButton).FontSize += 1.0;
+        targetButton.FontSize += 1.0;
         mainWindow.SaveButtonSetting(targetButton.Name);
     }
 
@@ -817,7 +817,7 @@ public partial class Edit : Window, IComponentConnector
             return;
         }
 
-        ((Control)targetButton).FontSize = Math.Max(1.0, ((Control)targetButton).FontSize - 1.0);
+        targetButton.FontSize = Math.Max(1.0, targetButton.FontSize - 1.0);
         mainWindow.SaveButtonSetting(targetButton.Name);
     }
 
@@ -833,7 +833,7 @@ public partial class Edit : Window, IComponentConnector
 
         // The dialog starts from the current colour only when the brush is a SolidColorBrush; any
         // other brush opens with the dialog's default.
-        if (((Control)targetButton).Background is SolidColorBrush solidColorBrush)
+        if (targetButton.Background is SolidColorBrush solidColorBrush)
         {
             Color color = solidColorBrush.Color;
             colorDialog.Color = System.Drawing.Color.FromArgb(color.A, color.R, color.G, color.B);
@@ -841,7 +841,7 @@ public partial class Edit : Window, IComponentConnector
         if (colorDialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
         {
             System.Drawing.Color color2 = colorDialog.Color;
-            ((Control)targetButton).Background = new SolidColorBrush(System.Windows.Media.Color.FromArgb(color2.A, color2.R, color2.G, color2.B));
+            targetButton.Background = new SolidColorBrush(System.Windows.Media.Color.FromArgb(color2.A, color2.R, color2.G, color2.B));
             mainWindow.SaveButtonSetting(targetButton.Name);
         }
     }
@@ -858,7 +858,7 @@ public partial class Edit : Window, IComponentConnector
 
         // Same rule as the background: the preset colour applies only to a SolidColorBrush
         // foreground.
-        if (((Control)targetButton).Foreground is SolidColorBrush solidColorBrush)
+        if (targetButton.Foreground is SolidColorBrush solidColorBrush)
         {
             Color color = solidColorBrush.Color;
             colorDialog.Color = System.Drawing.Color.FromArgb(color.A, color.R, color.G, color.B);
@@ -866,7 +866,7 @@ public partial class Edit : Window, IComponentConnector
         if (colorDialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
         {
             System.Drawing.Color color2 = colorDialog.Color;
-            ((Control)targetButton).Foreground = new SolidColorBrush(System.Windows.Media.Color.FromArgb(color2.A, color2.R, color2.G, color2.B));
+            targetButton.Foreground = new SolidColorBrush(System.Windows.Media.Color.FromArgb(color2.A, color2.R, color2.G, color2.B));
             mainWindow.SaveButtonSetting(targetButton.Name);
         }
     }
@@ -884,7 +884,7 @@ public partial class Edit : Window, IComponentConnector
             Button targetButton = GetTargetButton();
             if (targetButton != null)
             {
-                ((UIElement)targetButton).Visibility = (CheckBoxVisible.IsChecked.GetValueOrDefault() ? Visibility.Visible : Visibility.Hidden);
+                targetButton.Visibility = (CheckBoxVisible.IsChecked.GetValueOrDefault() ? Visibility.Visible : Visibility.Hidden);
                 mainWindow.SaveButtonSetting(targetButton.Name);
             }
         }
@@ -892,7 +892,7 @@ public partial class Edit : Window, IComponentConnector
 
     private void Button_Click_12(object sender, RoutedEventArgs e)
     {
-        if (mainWindow != null && !(TextBoxNo == null) && mainWindow.GetButton(TextBoxNo.Text) != null && mainWindow.GetButtonSetting(TextBoxNo.Text) is ButtonSetting createdButton)
+        if (mainWindow != null && TextBoxNo != null && mainWindow.GetButton(TextBoxNo.Text) != null && mainWindow.GetButtonSetting(TextBoxNo.Text) is ButtonSetting createdButton)
         {
             new ButtonDatabase().Save(createdButton);
         }
