@@ -113,10 +113,10 @@ public partial class Edit : Window, IComponentConnector
         double changeAmount = GetChangeAmount();
         // Height is NaN when it was never set. The rendered height is used instead, so the step
         // applies to the size shown on screen.
-        double num = (double.IsNaN(targetButton.Height) ? targetButton.ActualHeight : targetButton.Height);
+        double currentHeight = (double.IsNaN(targetButton.Height) ? targetButton.ActualHeight : targetButton.Height);
         // Lower bound is 10. Example: with a height of 15 and a step of 10, the result is 10, not
         // 5.
-        targetButton.Height = Math.Max(10.0, num - changeAmount);
+        targetButton.Height = Math.Max(10.0, currentHeight - changeAmount);
         mainWindow.SaveButtonSetting(targetButton.Name);
     }
 
@@ -128,8 +128,8 @@ public partial class Edit : Window, IComponentConnector
             return;
         }
         double changeAmount = GetChangeAmount();
-        double num = (double.IsNaN(targetButton.Height) ? targetButton.ActualHeight : targetButton.Height);
-        targetButton.Height = num + changeAmount;
+        double currentHeight = (double.IsNaN(targetButton.Height) ? targetButton.ActualHeight : targetButton.Height);
+        targetButton.Height = currentHeight + changeAmount;
         mainWindow.SaveButtonSetting(targetButton.Name);
     }
 
@@ -141,9 +141,9 @@ public partial class Edit : Window, IComponentConnector
             return;
         }
         double changeAmount = GetChangeAmount();
-        double num = (double.IsNaN(targetButton.Width) ? targetButton.ActualWidth : targetButton.Width);
+        double currentWidth = (double.IsNaN(targetButton.Width) ? targetButton.ActualWidth : targetButton.Width);
         // Same 10-unit lower bound as for height.
-        targetButton.Width = Math.Max(10.0, num - changeAmount);
+        targetButton.Width = Math.Max(10.0, currentWidth - changeAmount);
         mainWindow.SaveButtonSetting(targetButton.Name);
     }
 
@@ -155,8 +155,8 @@ public partial class Edit : Window, IComponentConnector
             return;
         }
         double changeAmount = GetChangeAmount();
-        double num = (double.IsNaN(targetButton.Width) ? targetButton.ActualWidth : targetButton.Width);
-        targetButton.Width = num + changeAmount;
+        double currentWidth = (double.IsNaN(targetButton.Width) ? targetButton.ActualWidth : targetButton.Width);
+        targetButton.Width = currentWidth + changeAmount;
         mainWindow.SaveButtonSetting(targetButton.Name);
     }
 
@@ -169,12 +169,12 @@ public partial class Edit : Window, IComponentConnector
         }
         double changeAmount = GetChangeAmount();
         // Canvas.GetTop returns NaN when no position was ever set; that is treated as 0.
-        double num = Canvas.GetTop(targetButton);
-        if (double.IsNaN(num))
+        double currentTop = Canvas.GetTop(targetButton);
+        if (double.IsNaN(currentTop))
         {
-            num = 0.0;
+            currentTop = 0.0;
         }
-        Canvas.SetTop(targetButton, num + changeAmount);
+        Canvas.SetTop(targetButton, currentTop + changeAmount);
         mainWindow.SaveButtonSetting(targetButton.Name);
     }
 
@@ -186,14 +186,14 @@ public partial class Edit : Window, IComponentConnector
             return;
         }
         double changeAmount = GetChangeAmount();
-        double num = Canvas.GetTop(targetButton);
-        if (double.IsNaN(num))
+        double currentTop = Canvas.GetTop(targetButton);
+        if (double.IsNaN(currentTop))
         {
-            num = 0.0;
+            currentTop = 0.0;
         }
         // Clamped at 0 so the button cannot go past the top edge. Moving down or right has no
         // upper limit.
-        Canvas.SetTop(targetButton, Math.Max(0.0, num - changeAmount));
+        Canvas.SetTop(targetButton, Math.Max(0.0, currentTop - changeAmount));
         mainWindow.SaveButtonSetting(targetButton.Name);
     }
 
@@ -205,12 +205,12 @@ public partial class Edit : Window, IComponentConnector
             return;
         }
         double changeAmount = GetChangeAmount();
-        double num = Canvas.GetLeft(targetButton);
-        if (double.IsNaN(num))
+        double currentLeft = Canvas.GetLeft(targetButton);
+        if (double.IsNaN(currentLeft))
         {
-            num = 0.0;
+            currentLeft = 0.0;
         }
-        Canvas.SetLeft(targetButton, num + changeAmount);
+        Canvas.SetLeft(targetButton, currentLeft + changeAmount);
         mainWindow.SaveButtonSetting(targetButton.Name);
     }
 
@@ -222,13 +222,13 @@ public partial class Edit : Window, IComponentConnector
             return;
         }
         double changeAmount = GetChangeAmount();
-        double num = Canvas.GetLeft(targetButton);
-        if (double.IsNaN(num))
+        double currentLeft = Canvas.GetLeft(targetButton);
+        if (double.IsNaN(currentLeft))
         {
-            num = 0.0;
+            currentLeft = 0.0;
         }
         // Clamped at 0 at the left edge, as for the top.
-        Canvas.SetLeft(targetButton, Math.Max(0.0, num - changeAmount));
+        Canvas.SetLeft(targetButton, Math.Max(0.0, currentLeft - changeAmount));
         mainWindow.SaveButtonSetting(targetButton.Name);
     }
 
@@ -286,39 +286,39 @@ public partial class Edit : Window, IComponentConnector
 
     private void MainWindow_ButtonStateChanged(string buttonName)
     {
-        ButtonSetting buttonSetting;
+        ButtonSetting freshSetting;
         try
         {
             // If the main window cannot produce the setting, it throws, and the change is ignored
             // without a message.
-            buttonSetting = mainWindow.GetButtonSetting(buttonName);
+            freshSetting = mainWindow.GetButtonSetting(buttonName);
         }
         catch
         {
             return;
         }
-        ButtonSetting buttonSetting2 = buttonSettings.FirstOrDefault((ButtonSetting x) => string.Equals(x.Name, buttonName, StringComparison.OrdinalIgnoreCase));
-        if (buttonSetting2 == null)
+        ButtonSetting existingSetting = buttonSettings.FirstOrDefault((ButtonSetting x) => string.Equals(x.Name, buttonName, StringComparison.OrdinalIgnoreCase));
+        if (existingSetting == null)
         {
-            buttonSettings.Add(buttonSetting);
+            buttonSettings.Add(freshSetting);
             return;
         }
         // The selection state is taken before the replacement, because the old instance is no
         // longer in the collection afterwards. The row is replaced rather than changed in place so
         // the grid redraws it.
-        int num = buttonSettings.IndexOf(buttonSetting2);
-        bool flag = DataGridButtons.SelectedItem == buttonSetting2;
+        int index = buttonSettings.IndexOf(existingSetting);
+        bool wasSelected = DataGridButtons.SelectedItem == existingSetting;
         try
         {
             isUpdatingEditor = true;
-            buttonSettings[num] = buttonSetting;
-            if (flag)
+            buttonSettings[index] = freshSetting;
+            if (wasSelected)
             {
-                DataGridButtons.SelectedItem = buttonSetting;
-                TextBoxNo.Text = buttonSetting.Name;
-                TextBoxButtonName.Text = buttonSetting.NameContent;
-                CheckBoxVisible.IsChecked = buttonSetting.IsVisible;
-                TextBoxIR.Text = buttonSetting.Data1;
+                DataGridButtons.SelectedItem = freshSetting;
+                TextBoxNo.Text = freshSetting.Name;
+                TextBoxButtonName.Text = freshSetting.NameContent;
+                CheckBoxVisible.IsChecked = freshSetting.IsVisible;
+                TextBoxIR.Text = freshSetting.Data1;
             }
         }
         finally
@@ -333,17 +333,17 @@ public partial class Edit : Window, IComponentConnector
         {
             return;
         }
-        ButtonSetting buttonSetting = buttonSettings.FirstOrDefault((ButtonSetting item) => item.Name == buttonName);
+        ButtonSetting existingSetting = buttonSettings.FirstOrDefault((ButtonSetting item) => item.Name == buttonName);
         ButtonSetting freshSetting = mainWindow.GetButtonSetting(buttonName);
-        if (buttonSetting == null)
+        if (existingSetting == null)
         {
             buttonSettings.Add(freshSetting);
             return;
         }
-        int index = buttonSettings.IndexOf(buttonSetting);
-        bool flag = DataGridButtons.SelectedItem == buttonSetting;
+        int index = buttonSettings.IndexOf(existingSetting);
+        bool wasSelected = DataGridButtons.SelectedItem == existingSetting;
         buttonSettings[index] = freshSetting;
-        if (flag)
+        if (wasSelected)
         {
             DataGridButtons.SelectedItem = freshSetting;
         }
@@ -351,16 +351,16 @@ public partial class Edit : Window, IComponentConnector
 
     private void ButtonFontWeightToggle_Click(object sender, RoutedEventArgs e)
     {
-        string text = TextBoxNo.Text.Trim();
-        if (string.IsNullOrWhiteSpace(text))
+        string buttonName = TextBoxNo.Text.Trim();
+        if (string.IsNullOrWhiteSpace(buttonName))
         {
             MessageBox.Show("編集するボタンが選択されていません。", "確認", MessageBoxButton.OK, MessageBoxImage.Asterisk);
             return;
         }
-        Button button = mainWindow.GetButton(text);
+        Button button = mainWindow.GetButton(buttonName);
         if (button == null)
         {
-            MessageBox.Show("「" + text + "」というボタンはありません。", "確認", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+            MessageBox.Show("「" + buttonName + "」というボタンはありません。", "確認", MessageBoxButton.OK, MessageBoxImage.Exclamation);
             return;
         }
         try
@@ -377,7 +377,7 @@ public partial class Edit : Window, IComponentConnector
                 button.FontWeight = FontWeights.Normal;
                 ButtonFontWeightToggle.Content = "太字 OFF";
             }
-            mainWindow.SaveButtonSetting(text);
+            mainWindow.SaveButtonSetting(buttonName);
         }
         catch (Exception ex)
         {
@@ -415,40 +415,39 @@ public partial class Edit : Window, IComponentConnector
     {
         // The shortcut is built through the late-bound WScript.Shell COM object. If the ProgID is
         // missing, this throws, and the caller shows the message.
-        Type typeFromProgID = Type.GetTypeFromProgID("WScript.Shell");
-        if (typeFromProgID == null)
+        Type shellType = Type.GetTypeFromProgID("WScript.Shell");
+        if (shellType == null)
         {
             throw new InvalidOperationException("Windows Script Hostを利用できません。");
         }
-        object instance = Activator.CreateInstance(typeFromProgID);
-        if (instance == null)
+        object shell = Activator.CreateInstance(shellType);
+        if (shell == null)
         {
             throw new InvalidOperationException("WScript.Shellを作成できません。");
         }
-        dynamic obj = instance;
-        dynamic obj2 = obj.CreateShortcut(shortcutPath);
+        dynamic shortcut = ((dynamic)shell).CreateShortcut(shortcutPath);
         try
         {
-            obj2.TargetPath = executablePath;
+            shortcut.TargetPath = executablePath;
             // The button name is quoted, so a name containing spaces arrives as a single argument
             // after --send.
-            obj2.Arguments = "--send \"" + buttonName + "\"";
-            obj2.WorkingDirectory = Path.GetDirectoryName(executablePath);
-            obj2.Description = buttonName + "の赤外線を送信";
+            shortcut.Arguments = "--send \"" + buttonName + "\"";
+            shortcut.WorkingDirectory = Path.GetDirectoryName(executablePath);
+            shortcut.Description = buttonName + "の赤外線を送信";
             // Format is the icon file path, a comma, then the index chosen in the picker.
-            obj2.IconLocation = $"{iconPath},{iconIndex}";
-            obj2.Save();
+            shortcut.IconLocation = $"{iconPath},{iconIndex}";
+            shortcut.Save();
         }
         finally
         {
             // Both COM objects are released in finally, so they are freed even when Save throws.
-            if (Marshal.IsComObject(obj2))
+            if (Marshal.IsComObject(shortcut))
             {
-                Marshal.FinalReleaseComObject(obj2);
+                Marshal.FinalReleaseComObject(shortcut);
             }
-            if (Marshal.IsComObject(instance))
+            if (Marshal.IsComObject(shell))
             {
-                Marshal.FinalReleaseComObject(instance);
+                Marshal.FinalReleaseComObject(shell);
             }
         }
     }
@@ -458,40 +457,40 @@ public partial class Edit : Window, IComponentConnector
 
     private void CreateShortcutButton_Click(object sender, RoutedEventArgs e)
     {
-        string text = TextBoxNo.Text.Trim();
-        if (string.IsNullOrWhiteSpace(text))
+        string buttonName = TextBoxNo.Text.Trim();
+        if (string.IsNullOrWhiteSpace(buttonName))
         {
             MessageBox.Show("TextBoxNOにボタン名がありません。", "入力エラー", MessageBoxButton.OK, MessageBoxImage.Exclamation);
             return;
         }
-        Button button = mainWindow.GetButton(text);
+        Button button = mainWindow.GetButton(buttonName);
         if (button == null)
         {
-            MessageBox.Show("「" + text + "」というボタンはありません。", "入力エラー", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+            MessageBox.Show("「" + buttonName + "」というボタンはありません。", "入力エラー", MessageBoxButton.OK, MessageBoxImage.Exclamation);
             return;
         }
         ButtonDatabase buttonDatabase = new ButtonDatabase();
-        ButtonSetting buttonSetting = buttonDatabase.Load(text);
+        ButtonSetting buttonSetting = buttonDatabase.Load(buttonName);
         // Stored infrared data is required. It is checked in the database, so text only present in
         // TextBoxIR does not count.
         if (buttonSetting == null || string.IsNullOrWhiteSpace(buttonSetting.Data1))
         {
-            MessageBox.Show(text + "に赤外線情報がありません。", "設定エラー", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+            MessageBox.Show(buttonName + "に赤外線情報がありません。", "設定エラー", MessageBoxButton.OK, MessageBoxImage.Exclamation);
             return;
         }
         // MainModule can be null; an empty path stops the shortcut creation.
-        string fileName = Process.GetCurrentProcess().MainModule?.FileName ?? "";
-        if (string.IsNullOrWhiteSpace(fileName))
+        string executablePath = Process.GetCurrentProcess().MainModule?.FileName ?? "";
+        if (string.IsNullOrWhiteSpace(executablePath))
         {
             MessageBox.Show("実行ファイルのパスを取得できません。");
             return;
         }
         // The buffer is prefilled with this executable's path so the picker opens on the app's own
         // icons. Its capacity of 1024 is passed as the buffer length.
-        StringBuilder stringBuilder = new StringBuilder(fileName, 1024);
+        StringBuilder iconPath = new StringBuilder(executablePath, 1024);
         int iconIndex = 0;
         // A return value of 0 means the picker was cancelled, and no shortcut is made.
-        if (PickIconDlg(new WindowInteropHelper(this).Handle, stringBuilder, (uint)stringBuilder.Capacity, ref iconIndex) == 0)
+        if (PickIconDlg(new WindowInteropHelper(this).Handle, iconPath, (uint)iconPath.Capacity, ref iconIndex) == 0)
         {
             return;
         }
@@ -499,10 +498,10 @@ public partial class Edit : Window, IComponentConnector
         {
             // The .lnk file is named after the button's caption, falling back to its name when
             // Content is null. For example, a caption of "TV/電源" gives "TV_電源.lnk".
-            string fileName2 = MakeValidFileName(button.Content?.ToString() ?? text);
-            string desktopDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), fileName2 + ".lnk");
-            CreateWindowsShortcut(desktopDirectory, fileName, text, stringBuilder.ToString(), iconIndex);
-            MessageBox.Show("ショートカットを作成しました。\n" + desktopDirectory, "作成完了", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+            string shortcutFileName = MakeValidFileName(button.Content?.ToString() ?? buttonName);
+            string shortcutPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), shortcutFileName + ".lnk");
+            CreateWindowsShortcut(shortcutPath, executablePath, buttonName, iconPath.ToString(), iconIndex);
+            MessageBox.Show("ショートカットを作成しました。\n" + shortcutPath, "作成完了", MessageBoxButton.OK, MessageBoxImage.Asterisk);
         }
         catch (Exception ex)
         {
@@ -512,8 +511,8 @@ public partial class Edit : Window, IComponentConnector
 
     private void MouseOverEffectButton_Click(object sender, RoutedEventArgs e)
     {
-        string text = TextBoxNo.Text.Trim();
-        if (string.IsNullOrWhiteSpace(text))
+        string buttonName = TextBoxNo.Text.Trim();
+        if (string.IsNullOrWhiteSpace(buttonName))
         {
             MessageBox.Show("ボタン名を入力してください。");
             return;
@@ -528,41 +527,41 @@ public partial class Edit : Window, IComponentConnector
         }
         // Null means the button was not found; otherwise the value is the new state shown on the
         // label.
-        bool? flag = mainWindow.ToggleMouseOverEffect(text);
-        if (!flag.HasValue)
+        bool? isEnabled = mainWindow.ToggleMouseOverEffect(buttonName);
+        if (!isEnabled.HasValue)
         {
-            MessageBox.Show(text + "が見つかりません。");
+            MessageBox.Show(buttonName + "が見つかりません。");
             return;
         }
-        MouseOverEffectButton.Content = (flag.Value ? "マウスオーバー装飾：ON" : "マウスオーバー装飾：OFF");
+        MouseOverEffectButton.Content = (isEnabled.Value ? "マウスオーバー装飾：ON" : "マウスオーバー装飾：OFF");
     }
 
     private void ToggleStyleButton_Click(object sender, RoutedEventArgs e)
     {
-        string text = TextBoxNo.Text.Trim();
-        if (string.IsNullOrWhiteSpace(text))
+        string buttonName = TextBoxNo.Text.Trim();
+        if (string.IsNullOrWhiteSpace(buttonName))
         {
             MessageBox.Show("ボタン名が入力されていません。");
             return;
         }
-        bool? flag = mainWindow.ToggleButtonStyle(text);
-        if (!flag.HasValue)
+        bool? isRounded = mainWindow.ToggleButtonStyle(buttonName);
+        if (!isRounded.HasValue)
         {
-            MessageBox.Show("「" + text + "」というボタンはありません。", "エラー", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+            MessageBox.Show("「" + buttonName + "」というボタンはありません。", "エラー", MessageBoxButton.OK, MessageBoxImage.Exclamation);
         }
     }
 
     private void BringToFrontButton_Click(object sender, RoutedEventArgs e)
     {
-        string text = TextBoxNo.Text.Trim();
-        if (string.IsNullOrWhiteSpace(text))
+        string buttonName = TextBoxNo.Text.Trim();
+        if (string.IsNullOrWhiteSpace(buttonName))
         {
             MessageBox.Show("ボタン名を入力してください。");
             return;
         }
-        if (!mainWindow.BringButtonToFront(text))
+        if (!mainWindow.BringButtonToFront(buttonName))
         {
-            MessageBox.Show("「" + text + "」というボタンはありません。", "エラー", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+            MessageBox.Show("「" + buttonName + "」というボタンはありません。", "エラー", MessageBoxButton.OK, MessageBoxImage.Exclamation);
             return;
         }
         // Activates the main window so the new stacking order can be seen.
@@ -633,8 +632,8 @@ public partial class Edit : Window, IComponentConnector
         buttonSettings.Clear();
         ButtonDatabase buttonDatabase = new ButtonDatabase();
         // Sorted by ZIndex ascending, so the frontmost button is listed last.
-        IEnumerable<ButtonSetting> enumerable = buttonDatabase.LoadAll().OrderBy((ButtonSetting setting) => setting.ZIndex);
-        foreach (ButtonSetting item in enumerable)
+        IEnumerable<ButtonSetting> settings = buttonDatabase.LoadAll().OrderBy((ButtonSetting setting) => setting.ZIndex);
+        foreach (ButtonSetting item in settings)
         {
             buttonSettings.Add(item);
         }
@@ -743,14 +742,14 @@ public partial class Edit : Window, IComponentConnector
     {
         if (!isUpdatingEditor)
         {
-            string text = TextBoxNo.Text.Trim();
+            string buttonName = TextBoxNo.Text.Trim();
 
-            if (string.IsNullOrWhiteSpace(text))
+            if (string.IsNullOrWhiteSpace(buttonName))
             {
                 return;
             }
 
-            Button button = mainWindow.GetButton(text);
+            Button button = mainWindow.GetButton(buttonName);
             if (button == null)
             {
                 return;
@@ -777,10 +776,10 @@ public partial class Edit : Window, IComponentConnector
             string nameContent = TextBoxButtonName.Text;
             button.Content = nameContent;
             // Keeps the grid row's caption in step with the button before saving.
-            ButtonSetting obj = buttonSettings.FirstOrDefault((ButtonSetting x) => string.Equals(x.Name, buttonName, StringComparison.OrdinalIgnoreCase));
-            if (obj != null)
+            ButtonSetting listedSetting = buttonSettings.FirstOrDefault((ButtonSetting x) => string.Equals(x.Name, buttonName, StringComparison.OrdinalIgnoreCase));
+            if (listedSetting != null)
             {
-                obj.NameContent = nameContent;
+                listedSetting.NameContent = nameContent;
             }
             mainWindow.SaveButtonSetting(buttonName);
         }
@@ -840,8 +839,8 @@ public partial class Edit : Window, IComponentConnector
         }
         if (colorDialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
         {
-            System.Drawing.Color color2 = colorDialog.Color;
-            targetButton.Background = new SolidColorBrush(System.Windows.Media.Color.FromArgb(color2.A, color2.R, color2.G, color2.B));
+            System.Drawing.Color selectedColor = colorDialog.Color;
+            targetButton.Background = new SolidColorBrush(System.Windows.Media.Color.FromArgb(selectedColor.A, selectedColor.R, selectedColor.G, selectedColor.B));
             mainWindow.SaveButtonSetting(targetButton.Name);
         }
     }
@@ -865,8 +864,8 @@ public partial class Edit : Window, IComponentConnector
         }
         if (colorDialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
         {
-            System.Drawing.Color color2 = colorDialog.Color;
-            targetButton.Foreground = new SolidColorBrush(System.Windows.Media.Color.FromArgb(color2.A, color2.R, color2.G, color2.B));
+            System.Drawing.Color selectedColor = colorDialog.Color;
+            targetButton.Foreground = new SolidColorBrush(System.Windows.Media.Color.FromArgb(selectedColor.A, selectedColor.R, selectedColor.G, selectedColor.B));
             mainWindow.SaveButtonSetting(targetButton.Name);
         }
     }
@@ -892,9 +891,9 @@ public partial class Edit : Window, IComponentConnector
 
     private void Button_Click_12(object sender, RoutedEventArgs e)
     {
-        if (mainWindow != null && TextBoxNo != null && mainWindow.GetButton(TextBoxNo.Text) != null && mainWindow.GetButtonSetting(TextBoxNo.Text) is ButtonSetting createdButton)
+        if (mainWindow != null && TextBoxNo != null && mainWindow.GetButton(TextBoxNo.Text) != null && mainWindow.GetButtonSetting(TextBoxNo.Text) is ButtonSetting setting)
         {
-            new ButtonDatabase().Save(createdButton);
+            new ButtonDatabase().Save(setting);
         }
     }
 
