@@ -1,39 +1,29 @@
-using LiteDB;
-using Microsoft.CSharp.RuntimeBinder;
 using N_Remo.Properties;
 using System;
-using System.CodeDom.Compiler;
-using System.Collections;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using System.Net.Http;
-using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
-using System.Runtime.Versioning;
 using System.Text;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Interop;
-using System.Windows.Markup;
 using System.Windows.Media;
 using System.Windows.Threading;
-#pragma warning disable CA1050
 
 namespace N_Remo;
 
-public partial class Edit : Window, IComponentConnector
+public partial class Edit : Window
 {
     private readonly MainWindow mainWindow;
 
     private string currentButtonName = "";
 
-    private readonly ObservableCollection<ButtonSetting> buttonSettings = new ObservableCollection<ButtonSetting> { };
+    private readonly ObservableCollection<ButtonSetting> buttonSettings = new ObservableCollection<ButtonSetting>();
 
     private bool isUpdatingEditor;
 
