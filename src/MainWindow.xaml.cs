@@ -1,12 +1,9 @@
 using N_Remo.Models;
 using N_Remo.Properties;
-using LiteDB;
 using System;
-using System.Buffers.Text;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Linq;
-using System.Net.NetworkInformation;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -510,7 +507,7 @@ namespace N_Remo
 
             // The result is not acted on, so startup carries on without a hotkey if registration
             // fails.
-            bool ok = TryApplyGlobalHotkey(modifiers, key, out string errorMessage);
+            TryApplyGlobalHotkey(modifiers, key, out _);
         }
         private void MainWindow_SourceInitialized(object? sender, EventArgs e)
         {

@@ -372,8 +372,7 @@ namespace N_Remo
                     {
                         endIndex = txt.Length;
                     }
-                    string URL = txt.Substring(index, endIndex - index);
-                    TextBoxURL1.Text = URL;
+                    TextBoxURL1.Text = txt.Substring(index, endIndex - index);
                 }
                 else
                 {
