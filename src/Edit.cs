@@ -76,7 +76,7 @@ public partial class Edit : Window
             MessageBox.Show("削除するボタンを選択してください。");
             return;
         }
-        if (MessageBox.Show(buttonSetting.Name + "を削除しますか？\n赤外線情報も削除されます。", "ボタンの削除", MessageBoxButton.YesNo, MessageBoxImage.Exclamation) != MessageBoxResult.Yes)
+        if (MessageBox.Show(buttonSetting.Name + "を削除しますか？\n赤外線情報も削除されます。", "ボタンの削除", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes)
         {
             return;
         }
@@ -266,7 +266,7 @@ public partial class Edit : Window
             }
             catch (Exception ex)
             {
-                MessageBox.Show("編集内容を反映できませんでした。\n" + ex.Message, "入力エラー", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                MessageBox.Show("編集内容を反映できませんでした。\n" + ex.Message, "入力エラー", MessageBoxButton.OK, MessageBoxImage.Warning);
                 // On failure the row is swapped for the setting read back from the main window, so
                 // the grid stops showing the rejected value.
                 RefreshDataGridRow(setting.Name);
@@ -344,13 +344,13 @@ public partial class Edit : Window
         string buttonName = TextBoxNo.Text.Trim();
         if (string.IsNullOrWhiteSpace(buttonName))
         {
-            MessageBox.Show("編集するボタンが選択されていません。", "確認", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+            MessageBox.Show("編集するボタンが選択されていません。", "確認", MessageBoxButton.OK, MessageBoxImage.Information);
             return;
         }
         Button button = mainWindow.GetButton(buttonName);
         if (button == null)
         {
-            MessageBox.Show("「" + buttonName + "」というボタンはありません。", "確認", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+            MessageBox.Show("「" + buttonName + "」というボタンはありません。", "確認", MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
         }
         try
@@ -371,7 +371,7 @@ public partial class Edit : Window
         }
         catch (Exception ex)
         {
-            MessageBox.Show("変更の保存に失敗しました。\n" + ex.Message, "エラー", MessageBoxButton.OK, MessageBoxImage.Hand);
+            MessageBox.Show("変更の保存に失敗しました。\n" + ex.Message, "エラー", MessageBoxButton.OK, MessageBoxImage.Error);
         }
     }
     private void UpdateFontWeightToggle(string buttonName)
@@ -450,13 +450,13 @@ public partial class Edit : Window
         string buttonName = TextBoxNo.Text.Trim();
         if (string.IsNullOrWhiteSpace(buttonName))
         {
-            MessageBox.Show("TextBoxNOにボタン名がありません。", "入力エラー", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+            MessageBox.Show("TextBoxNOにボタン名がありません。", "入力エラー", MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
         }
         Button button = mainWindow.GetButton(buttonName);
         if (button == null)
         {
-            MessageBox.Show("「" + buttonName + "」というボタンはありません。", "入力エラー", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+            MessageBox.Show("「" + buttonName + "」というボタンはありません。", "入力エラー", MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
         }
         ButtonDatabase buttonDatabase = new ButtonDatabase();
@@ -465,7 +465,7 @@ public partial class Edit : Window
         // TextBoxIR does not count.
         if (buttonSetting == null || string.IsNullOrWhiteSpace(buttonSetting.Data1))
         {
-            MessageBox.Show(buttonName + "に赤外線情報がありません。", "設定エラー", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+            MessageBox.Show(buttonName + "に赤外線情報がありません。", "設定エラー", MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
         }
         // MainModule can be null; an empty path stops the shortcut creation.
@@ -491,11 +491,11 @@ public partial class Edit : Window
             string shortcutFileName = MakeValidFileName(button.Content?.ToString() ?? buttonName);
             string shortcutPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), shortcutFileName + ".lnk");
             CreateWindowsShortcut(shortcutPath, executablePath, buttonName, iconPath.ToString(), iconIndex);
-            MessageBox.Show("ショートカットを作成しました。\n" + shortcutPath, "作成完了", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+            MessageBox.Show("ショートカットを作成しました。\n" + shortcutPath, "作成完了", MessageBoxButton.OK, MessageBoxImage.Information);
         }
         catch (Exception ex)
         {
-            MessageBox.Show("ショートカットの作成に失敗しました。\n" + ex.Message, "エラー", MessageBoxButton.OK, MessageBoxImage.Hand);
+            MessageBox.Show("ショートカットの作成に失敗しました。\n" + ex.Message, "エラー", MessageBoxButton.OK, MessageBoxImage.Error);
         }
     }
 
@@ -537,7 +537,7 @@ public partial class Edit : Window
         bool? isRounded = mainWindow.ToggleButtonStyle(buttonName);
         if (!isRounded.HasValue)
         {
-            MessageBox.Show("「" + buttonName + "」というボタンはありません。", "エラー", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+            MessageBox.Show("「" + buttonName + "」というボタンはありません。", "エラー", MessageBoxButton.OK, MessageBoxImage.Warning);
         }
     }
 
@@ -551,7 +551,7 @@ public partial class Edit : Window
         }
         if (!mainWindow.BringButtonToFront(buttonName))
         {
-            MessageBox.Show("「" + buttonName + "」というボタンはありません。", "エラー", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+            MessageBox.Show("「" + buttonName + "」というボタンはありません。", "エラー", MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
         }
         // Activates the main window so the new stacking order can be seen.
@@ -639,11 +639,11 @@ public partial class Edit : Window
         string buttonName = TextBoxNo.Text.Trim();
         if (string.IsNullOrWhiteSpace(buttonName))
         {
-            MessageBox.Show("編集するButtonが選択されていません。", "確認", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+            MessageBox.Show("編集するButtonが選択されていません。", "確認", MessageBoxButton.OK, MessageBoxImage.Information);
         }
         else if (mainWindow.GetButton(buttonName) == null)
         {
-            MessageBox.Show("「" + buttonName + "」というボタンはありません。", "確認", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+            MessageBox.Show("「" + buttonName + "」というボタンはありません。", "確認", MessageBoxButton.OK, MessageBoxImage.Warning);
         }
         else
         {
@@ -651,11 +651,11 @@ public partial class Edit : Window
             {
                 // Saves using the IR box text exactly as shown.
                 mainWindow.SaveAllButtonSettings(buttonName, TextBoxIR.Text);
-                MessageBox.Show("ボタン状態を保存しました。", "保存", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+                MessageBox.Show("ボタン状態を保存しました。", "保存", MessageBoxButton.OK, MessageBoxImage.Information);
             }
             catch (Exception ex)
             {
-                MessageBox.Show("保存に失敗しました。\n" + ex.Message, "保存エラー", MessageBoxButton.OK, MessageBoxImage.Hand);
+                MessageBox.Show("保存に失敗しました。\n" + ex.Message, "保存エラー", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
     }
